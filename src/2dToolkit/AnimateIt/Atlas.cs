@@ -94,7 +94,7 @@ namespace WindowsFormsApplication1
             Console.WriteLine("filename=" + tFilename);
             Console.WriteLine("ext=" + tExt);
 
-            string tPathFilename = tPath + "\\" + tFilename + " subimages.txt";
+            string tPathFilename = Path.Combine(tPath, tFilename + " subimages.txt");
 
             if (File.Exists(tPathFilename))
             { // A SubsetData file exists along side the loaded image
