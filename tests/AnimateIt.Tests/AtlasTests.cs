@@ -69,6 +69,43 @@ namespace WindowsFormsApplication1
         }
 
         [Fact]
+        public void LoadImageMethod_SkipsShortLinesAndStopsWhenSubsetDataIsFull()
+        {
+            string path = DrawSheet(new Rectangle(2, 2, 4, 5));
+            string lines = "hero:1:1:5:6\n\nsword\n";
+            for (int i = 0; i < 501; i++)
+            {
+                lines += "bow:8:1:3:3\n";
+            }
+            File.WriteAllText(Path.Combine(folder, "sheet subimages.txt"), lines);
+
+            Atlas atlas = new Atlas();
+            atlas.LoadImageMethod(path);
+
+            Assert.Equal("hero", atlas.subsetData[0].name);
+            Assert.Equal(new[] { 8, 1, 3, 3 }, Rect(atlas.subsetData[1]));
+            Assert.Equal("bow", atlas.subsetData[499].name);
+        }
+
+        [Fact]
+        public void LoadImageMethod_ForgetsTheLastImagesSprites()
+        {
+            string first = Path.Combine(folder, "first.png");
+            File.Move(DrawSheet(new Rectangle(2, 2, 10, 8)), first);
+            string second = DrawSheet(new Rectangle(3, 3, 2, 2));
+
+            Atlas atlas = Load(first);
+            atlas.AutoDetectSpritePositions();
+            atlas.LoadImageMethod(second);
+            atlas.DetermineBGColor(atlas.originalImage);
+            atlas.AutoDetectSpritePositions();
+
+            Assert.Equal(new[] { 2, 2, 3, 3 }, Rect(atlas.subsetData[0]));
+            Assert.Null(atlas.subsetData[1].name);
+            Assert.Equal(3, atlas.largestSpriteSize.Width);
+        }
+
+        [Fact]
         public void LoadImageMethod_MissingImageLeavesOriginalImageNull()
         {
             Atlas atlas = new Atlas();
@@ -116,12 +153,22 @@ namespace WindowsFormsApplication1
         }
 
         [Fact]
+        public void AutoDetectSpritePositions_KeepsADiagonalSpriteWhole()
+        {
+            Atlas atlas = Load(DrawSheet(new Rectangle(3, 2, 1, 1), new Rectangle(4, 3, 1, 1), new Rectangle(5, 4, 1, 1)));
+            atlas.AutoDetectSpritePositions();
+
+            Assert.Equal(new[] { 2, 1, 4, 4 }, Rect(atlas.subsetData[0]));
+            Assert.Null(atlas.subsetData[1].name);
+        }
+
+        [Fact]
         public void LineCheck_AnswersClearFilledOrMixed()
         {
             Atlas atlas = Load(DrawSheet(new Rectangle(2, 2, 4, 5)));
 
             Assert.Equal(0, atlas.LineCheck(0, 0, 10, 0));
-            Assert.Equal(1, atlas.LineCheck(2, 3, 6, 3));
+            Assert.Equal(1, atlas.LineCheck(2, 3, 5, 3));
             Assert.Equal(2, atlas.LineCheck(3, 0, 3, 10));
         }
 

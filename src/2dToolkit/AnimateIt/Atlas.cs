@@ -70,6 +70,8 @@ namespace WindowsFormsApplication1
             {
                 originalImage = Image.FromFile(path);  // For processing data against original
                 pictureBoxImage = originalImage;  // for setting image on GUI
+                Array.Clear(subsetData, 0, 500);  // The last image's sprites are not this one's
+                largestSpriteSize = new Rectangle();
 
                 Console.WriteLine("Image loaded ok");
             }
@@ -112,9 +114,13 @@ namespace WindowsFormsApplication1
                 while (readLine != null)
                 {	// Read in records, split into the data form.  Break and close streams once done
                     readLine = monitor.ReadLine();
-                    if (readLine != null)
+                    if (readLine != null && i < 500)
                     {
                         record = readLine.Split(delimiter);
+                        if (record.Length < 5)
+                        {   // A blank or short line holds no sprite
+                            continue;
+                        }
                         subsetData[i].name = record[0];
 
                         int.TryParse(record[1], out subsetData[i].x);
@@ -286,7 +292,7 @@ namespace WindowsFormsApplication1
                 filledCount = 0;
                 if (x1 == x2 && y1 != y2)
                 { // Vertical
-                    for (int i = y1; i < y2; i++)
+                    for (int i = y1; i <= y2; i++)
                     {	// Check YToX range for bgColor
                         pixelColor = workingBitmap.GetPixel(x1, i);
                         if (pixelColor == bgColor)
@@ -301,7 +307,7 @@ namespace WindowsFormsApplication1
                 }
                 if (x1 != x2 && y1 == y2)
                 { // Horizontal
-                    for (int i = x1; i < x2; i++)
+                    for (int i = x1; i <= x2; i++)
                     {   // Check YToX range for bgColor
                         pixelColor = workingBitmap.GetPixel(i, y1);
                         if (pixelColor == bgColor)
