@@ -111,10 +111,10 @@ namespace WindowsFormsApplication1
                 string[] record = new string[5];
                 int i = 0;
 
-                while (readLine != null)
+                while (readLine != null && i < 500)
                 {	// Read in records, split into the data form.  Break and close streams once done
                     readLine = monitor.ReadLine();
-                    if (readLine != null && i < 500)
+                    if (readLine != null)
                     {
                         record = readLine.Split(delimiter);
                         if (record.Length < 5)
