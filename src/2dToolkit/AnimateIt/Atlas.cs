@@ -70,7 +70,7 @@ namespace WindowsFormsApplication1
             {
                 originalImage = Image.FromFile(path);  // For processing data against original
                 pictureBoxImage = originalImage;  // for setting image on GUI
-                Array.Clear(subsetData, 0, 500);  // The last image's sprites are not this one's
+                Array.Clear(subsetData, 0, subsetData.Length);  // The last image's sprites are not this one's
                 largestSpriteSize = new Rectangle();
 
                 Console.WriteLine("Image loaded ok");
@@ -103,7 +103,7 @@ namespace WindowsFormsApplication1
                 
                 Console.WriteLine("Image already has existing subimages data file, loading in...");
 
-                Array.Clear(subsetData, 0, 500);
+                Array.Clear(subsetData, 0, subsetData.Length);
                 StreamReader monitor = new StreamReader(tPathFilename);
                 string readLine = "";
                 char[] delimiter = new char[1];
@@ -111,7 +111,7 @@ namespace WindowsFormsApplication1
                 string[] record = new string[5];
                 int i = 0;
 
-                while (readLine != null && i < 500)
+                while (readLine != null && i < subsetData.Length)
                 {	// Read in records, split into the data form.  Break and close streams once done
                     readLine = monitor.ReadLine();
                     if (readLine != null)
@@ -190,7 +190,7 @@ namespace WindowsFormsApplication1
             }
 
             int j = 0;
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < imgPropBoxColors.Length; i++)
             {
                 int currentHighest = 0;
 
@@ -351,7 +351,7 @@ namespace WindowsFormsApplication1
             while (true)
             { 	// Skip empty sections and focus on finding pixels not filled with bgCol
                 checkFilled=0;
-                for (int i=0; i<500; i++)
+                for (int i=0; i<subsetData.Length; i++)
                 { // Check through all subsets to see if this pixel is already found in a subset
                     left = subsetData[i].x;
                     top = subsetData[i].y;
@@ -416,7 +416,7 @@ namespace WindowsFormsApplication1
 
             // This method requires a square with a 
             // filled border, or it will get confused
-            for (int i = 0; i < 500; i++)
+            for (int i = 0; i < subsetData.Length; i++)
             { // Check through all subsets to see if this pixel is already found in a subset
                 if (subsetData[i].w == 0)
                 {
@@ -546,7 +546,7 @@ namespace WindowsFormsApplication1
             string outstring;
             string delimiter = ":";
 		
-	        for (int i=0; i<500; i++)
+	        for (int i=0; i<subsetData.Length; i++)
 	        {	// Write out each record, with : as a delimiter.  Field delimiter of : changes must be adjusted in propsubset data loader class
 	      
                 if (subsetData[i].name != null)
