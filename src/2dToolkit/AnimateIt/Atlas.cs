@@ -96,7 +96,7 @@ namespace WindowsFormsApplication1
             Console.WriteLine("filename=" + tFilename);
             Console.WriteLine("ext=" + tExt);
 
-            string tPathFilename = Path.Combine(tPath, tFilename + " subimages.txt");
+            string tPathFilename = Path.Combine(tPath, tFilename + filenameAddition + fileExtension);
 
             if (File.Exists(tPathFilename))
             { // A SubsetData file exists along side the loaded image
