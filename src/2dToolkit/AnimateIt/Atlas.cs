@@ -104,7 +104,7 @@ namespace WindowsFormsApplication1
                 Console.WriteLine("Image already has existing subimages data file, loading in...");
 
                 Array.Clear(subsetData, 0, subsetData.Length);
-                StreamReader monitor = new StreamReader(tPathFilename);
+                StreamReader reader = new StreamReader(tPathFilename);
                 string readLine = "";
                 char[] delimiter = new char[1];
                 delimiter[0] = ':';
@@ -113,7 +113,7 @@ namespace WindowsFormsApplication1
 
                 while (readLine != null && i < subsetData.Length)
                 {	// Read in records, split into the data form.  Break and close streams once done
-                    readLine = monitor.ReadLine();
+                    readLine = reader.ReadLine();
                     if (readLine != null)
                     {
                         record = readLine.Split(delimiter);
@@ -131,7 +131,7 @@ namespace WindowsFormsApplication1
                         i++;
                     }
                 }
-                monitor.Close();
+                reader.Close();
 
                 Console.WriteLine("Finished loading in data");
 
@@ -542,7 +542,7 @@ namespace WindowsFormsApplication1
         public void SaveSubsetData(string path)
         {
 
-            StreamWriter monitor = new StreamWriter(path);
+            StreamWriter writer = new StreamWriter(path);
             string outstring;
             string delimiter = ":";
 		
@@ -553,10 +553,10 @@ namespace WindowsFormsApplication1
 		        {
                     outstring = subsetData[i].name + delimiter + subsetData[i].x + delimiter + subsetData[i].y + delimiter + subsetData[i].w + delimiter + subsetData[i].h;
 					Console.WriteLine(outstring);
-					monitor.WriteLine(outstring);
+					writer.WriteLine(outstring);
 		        }
 	        }
-	        monitor.Close();
+	        writer.Close();
 
             Console.WriteLine("Finished loading in data");
         }
