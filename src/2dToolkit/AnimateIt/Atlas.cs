@@ -409,7 +409,7 @@ namespace WindowsFormsApplication1
             bool reachedTop = false;
             bool reachedRight = false;
             bool reachedBottom = false;
-	        int checkHor,checkVer;
+	        int checkTop,checkLeft;
 	        int nextFreePos=0;
 	        int checkBottom;
 	        int checkRight;
@@ -440,14 +440,14 @@ namespace WindowsFormsApplication1
                 reachedBottom = false;
                 finishedScanning = false;
 
-                checkHor = LineCheck(left, top, right, top);
-                checkVer = LineCheck(left, top, left, bottom);
+                checkTop = LineCheck(left, top, right, top);
+                checkLeft = LineCheck(left, top, left, bottom);
                 checkBottom = LineCheck(left, bottom, right, bottom);
                 checkRight = LineCheck(right, top, right, bottom);
                 
 	            
 		        // check top horizontal line, check if fully clear squreBGColor, 0=clear, 1=filled, 2=mixed
-		        if (checkHor != 0)
+		        if (checkTop != 0)
 		        {
                     if (top > 0)
                     {
@@ -482,7 +482,7 @@ namespace WindowsFormsApplication1
 		        }
 
 		        // check left vertial line
-		        if (checkVer !=0)
+		        if (checkLeft !=0)
 		        {
                     if (left > 0)
                     {
