@@ -189,7 +189,6 @@ namespace WindowsFormsApplication1
                 }
             }
 
-            int j = 0;
             for (int i = 0; i < imgPropBoxColors.Length; i++)
             {
                 int currentHighest = 0;
@@ -202,11 +201,10 @@ namespace WindowsFormsApplication1
                     }
                    
                 }
-                imgPropBoxColors[j].color = colorsFound[currentHighest].color;
-                imgPropBoxColors[j].count = colorsFound[currentHighest].count;
+                imgPropBoxColors[i].color = colorsFound[currentHighest].color;
+                imgPropBoxColors[i].count = colorsFound[currentHighest].count;
 
                 colorsFound[currentHighest].count = 0;
-                j++;
             }
 
             imgPropBoxColors[0].colorsFound = colorsFound[0].colorsFound; // This value is needed for calculating how many colors were checked in the calculation
