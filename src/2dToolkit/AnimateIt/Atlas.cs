@@ -520,7 +520,7 @@ namespace WindowsFormsApplication1
 				        {
 					        if (reachedBottom)
 					        {  	// Finish scanning
-                                Console.WriteLine("Found Sprite: " + nextFreePos + "," + left + "," + top + "," + Convert.ToString(right) + "," + Convert.ToString(bottom   ));
+                                Console.WriteLine("Found Sprite: " + nextFreePos + "," + left + "," + top + "," + right + "," + bottom);
 								
 						        int[] foundRect = new int[5] { nextFreePos, left, top, right-left, bottom-top };
 
